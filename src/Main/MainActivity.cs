@@ -6,9 +6,7 @@ using Android.Widget;
 using Android.OS;
 using Android.Bluetooth;
 using Android.Views;
-using Java.Util;
 using Java.Lang;
-using Java.Lang.Reflect;
 using Android.Runtime;
 
 namespace LORVIRIO

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Android.App;
 using Android.Bluetooth;
 using Android.Content;
-using Android.Util;
 using Android.Views;
 using Android.Widget;
 
