@@ -15,14 +15,14 @@ using Xunit;
 
 namespace LORVIRIO.Tests
 {
-    public class JobTests : IDisposable
+    public class MainActivityTests : IDisposable
     {
         const string Granted = "Permission granted: android.permission.ACCESS_COARSE_LOCATION";
         readonly StringWriter output = new StringWriter();
         readonly TextWriter console = Console.Out;
         readonly MainActivity activity;
 
-        public JobTests()
+        public MainActivityTests()
         {
             BluetoothAdapter.DefaultAdapter = new BluetoothAdapter();
             Console.SetOut(output);
