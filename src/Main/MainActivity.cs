@@ -57,9 +57,9 @@ namespace LORVIRIO
             // Set our view from the "main" layout resource
             SetContentView(Resource.Layout.Main);
             
-            searchBT.Click += (e,u)=> { checkBT(); };
-            searchBLE.Click += (e, u) => { checkBLE(); };
-            connectHS.Click += (e, u) => { sendBTCommand();  };
+            searchBT.Click += (sender, e) => { checkBT(); };
+            searchBLE.Click += (sender, e) => { checkBLE(); };
+            connectHS.Click += (sender, e) => { sendBTCommand();  };
 
             editTxt.TextAlignment = TextAlignment.ViewStart;
 
@@ -68,7 +68,7 @@ namespace LORVIRIO
             mHandler = new Handler();
 
             brRec = new broadReceiver();
-            brRec.DeviceFound += BrRec_deviceFound;
+            brRec.DeviceFound += BrRec_DeviceFound;
             
             RegisterReceiver(brRec, new IntentFilter(BluetoothDevice.ActionFound));
             RegisterReceiver(brRec, new IntentFilter(BluetoothAdapter.ActionDiscoveryStarted));
@@ -85,7 +85,7 @@ namespace LORVIRIO
             Toast.MakeText(this, $"LE found: {btDev.Name}", ToastLength.Short).Show();
         }
         
-        private void BrRec_deviceFound(object sender, EventArgs e)
+        private void BrRec_DeviceFound(object sender, EventArgs e)
         {
             BluetoothDevice dev = brRec.foundDevices[sender.ToString()];           
         }
